@@ -75,15 +75,21 @@ namespace Uber
 
 		private readonly StringBuilder _builder = new StringBuilder();
 
+		private readonly Decoder _decoder = Encoding.UTF8.GetDecoder();
+
 		public uint CurlWriteCallback(IntPtr ptr,
 									  uint size, uint nmemb, IntPtr userData)
 		{
 			// libcurl treats a return value different from size * nmemb as a write error and
 			// aborts the transfer, so every receiver returns the full byte count it was handed.
 			uint full = size * nmemb;
-			// The chunk is not null-terminated, so the length must be passed explicitly; bytes are
-			// read as ANSI, so multi-byte UTF-8 text may not decode as intended.
-			_builder.Append(Marshal.PtrToStringAnsi(ptr, (int) full));
+			// The chunk is not null-terminated, so the length must be passed explicitly; the bytes
+			// go through one UTF-8 decoder, which keeps a character split between chunks whole.
+			byte[] buf = new byte[full];
+			Marshal.Copy(ptr, buf, 0, buf.Length);
+			char[] chars = new char[_decoder.GetCharCount(buf, 0, buf.Length)];
+			_decoder.GetChars(buf, 0, buf.Length, chars, 0);
+			_builder.Append(chars);
 			return full;
 		}
     }

@@ -29,12 +29,17 @@ namespace Uber.Tests
 		}
 
 		[Fact]
-		public void StringReceiverJoinsChunks()
+		public void StringReceiverJoinsChunksAndDecodesUtf8SplitBetweenThem()
 		{
 			CURLStringReceiver receiver = new CURLStringReceiver();
 			Assert.Equal(7u, Feed(receiver.CurlWriteCallback, Encoding.ASCII.GetBytes("Hello, "), 1));
 			Assert.Equal(5u, Feed(receiver.CurlWriteCallback, Encoding.ASCII.GetBytes("world"), 5));
 			Assert.Equal("Hello, world", receiver.Data);
+
+			CURLStringReceiver split = new CURLStringReceiver();
+			Feed(split.CurlWriteCallback, new byte[] { 0x68, 0xC3 }, 1);
+			Feed(split.CurlWriteCallback, new byte[] { 0xA9, 0x21 }, 1);
+			Assert.Equal("h\u00E9!", split.Data);
 		}
 
 		[Fact]
