@@ -87,9 +87,8 @@ namespace Uber
 			// go through one UTF-8 decoder, which keeps a character split between chunks whole.
 			byte[] buf = new byte[full];
 			Marshal.Copy(ptr, buf, 0, buf.Length);
-			char[] chars = new char[_decoder.GetCharCount(buf, 0, buf.Length)];
-			_decoder.GetChars(buf, 0, buf.Length, chars, 0);
-			_builder.Append(chars);
+			char[] chars = new char[Encoding.UTF8.GetMaxCharCount(buf.Length)];
+			_builder.Append(chars, 0, _decoder.GetChars(buf, 0, buf.Length, chars, 0));
 			return full;
 		}
     }
